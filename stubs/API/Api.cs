@@ -1,10 +1,12 @@
-// Stand-in for the lab framework's host side: the runner that starts a worker service on a task,
-// and the service base class. The real framework is a server that commands other machines.
+// Stand-in for the lab framework's host side: the runners that start a worker service on a task and
+// an application master on a submission, and their base classes. The real framework is a server that commands other machines.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Text.Json;
+using Keysight.TestingLab.API.Pipeline;
+using Keysight.TestingLab.API.Services;
 using Keysight.TestingLab.Common.Contexts;
 using Keysight.TestingLab.Common.Entities;
 using log4net;
@@ -60,6 +62,49 @@ namespace Keysight.TestingLab.API
             var repository = LogManager.GetRepository(assembly);
             if (!repository.Configured)
                 BasicConfigurator.Configure(repository);
+        }
+    }
+
+    public abstract class AbstractTestingLabApplicationMaster
+    {
+        protected internal TestingLabServiceContext testingLabServiceContext;
+
+        public abstract ITestingLabPipeline DefinePipeline();
+    }
+
+    public static class ApplicationMasterRunner
+    {
+        /// <summary>A client's submission together with the lab's resources.</summary>
+        private class Submission : ClientSubmitContext
+        {
+            public List<Resource> Resources { get; set; } = new List<Resource>();
+        }
+
+        /// <summary>
+        /// Runs the master's pipeline once for each matrix item of the test plan in the submission
+        /// file args[0], prints each item's outcome, and returns the items' contexts, which hold them.
+        /// </summary>
+        public static List<TestingLabPipelineContext> Run(Type applicationMasterType, string[] args)
+        {
+            WorkerServiceRunner.ConfigureLogging(applicationMasterType.Assembly);
+            var submission = JsonSerializer.Deserialize<Submission>(File.ReadAllText(args[0]));
+
+            var master = (AbstractTestingLabApplicationMaster)Activator.CreateInstance(applicationMasterType);
+            master.testingLabServiceContext = new TestingLabServiceContext();
+            master.testingLabServiceContext.Register(submission.TestPlan);
+            master.testingLabServiceContext.Register<ClientSubmitContext>(submission);
+            master.testingLabServiceContext.Register(new ResourceManagerService(submission.Resources));
+            var pipeline = master.DefinePipeline();
+
+            var outcomes = new List<TestingLabPipelineContext>();
+            foreach (var item in submission.TestPlan.SelectedConfigurationMatrixItems)
+            {
+                var context = new TestingLabPipelineContext { SelectedConfigurationMatrixItem = item, TestSuites = submission.TestSuites };
+                pipeline.Run(context);
+                Console.WriteLine($"Matrix item {outcomes.Count}: {context.Result} at step \"{context.Step}\": {context.Message}");
+                outcomes.Add(context);
+            }
+            return outcomes;
         }
     }
 }

@@ -295,9 +295,10 @@ namespace Keysight.TestingLab.ApplicationMaster.Linux
                         }
                         else
                         {
-                            // The sort is by string order, not by number, so "9" comes before "10"
-                            // in descending order. With no folders, the [0] index throws.
-                            TargetTestVersion = testVersionDirs.OrderByDescending(hppVer => hppVer).ToArray()[0];
+                            // Numbers in the folder names compare by value (each is padded with
+                            // zeros), so "10" comes before "9" in descending order. With no folders,
+                            // the [0] index throws.
+                            TargetTestVersion = testVersionDirs.OrderByDescending(hppVer => System.Text.RegularExpressions.Regex.Replace(hppVer, @"\d+", m => m.Value.PadLeft(20, '0'))).ToArray()[0];
                         }
                     }
                     else if (hppVersionInfo.ToLower() == "random")
