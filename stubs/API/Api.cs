@@ -1,5 +1,6 @@
 // Stand-in for the lab framework's host side: the runners that start a worker service on a task and
-// an application master on a submission, and their base classes. The real framework is a server that commands other machines.
+// an application master on a submission, and their base classes. The real framework is a server
+// that commands other machines.
 using System;
 using System.Collections.Generic;
 using System.IO;
