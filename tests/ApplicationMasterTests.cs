@@ -44,7 +44,7 @@ namespace Keysight.TestingLab.Tests
         };
 
         /// <summary>Runs the master on a plan with one matrix item for each Hpp Version Info value.</summary>
-        private static List<TestingLabPipelineContext> RunMaster(string[] versionInfos, List<Resource> resources, bool selected = true, string missingConfiguration = null)
+        private static List<TestingLabPipelineContext> RunMaster(string[] versionInfos, List<Resource> resources, bool selected = true, string missingConfiguration = null, string workerProgram = "KeysightTestingLabTestWorkerServ.dll")
         {
             var configurations = new Dictionary<string, string[]>
             {
@@ -72,7 +72,7 @@ namespace Keysight.TestingLab.Tests
             {
                 TestPlan = plan,
                 TestSuites = new[] { new TestSuite { Name = "Smoke" }, new TestSuite { Name = "Regression" } },
-                Application = new Application { WorkerServiceList = { new WorkerService { Name = "Test Worker", Program = Path.Combine(AppContext.BaseDirectory, "KeysightTestingLabTestWorkerServ.dll") } } },
+                Application = new Application { WorkerServiceList = { new WorkerService { Name = "Test Worker", Program = Path.Combine(AppContext.BaseDirectory, workerProgram) } } },
                 Resources = resources,
             };
             File.WriteAllText("submission.json", JsonSerializer.Serialize(submission));
@@ -95,6 +95,10 @@ namespace Keysight.TestingLab.Tests
                 Assert.Equal(RunResultEnum.Pass, outcome.Result);
                 Assert.Equal("Test Worker Service Run Result: Test Passed without any error in the test script., Exit Code: 0", outcome.Message);
             }
+
+            // A worker that cannot be started fails the first item, and the DUT is freed for the second.
+            var failures = RunMaster(new[] { "latest", "latest" }, new List<Resource> { Dut("1") }, workerProgram: "missing.dll");
+            Assert.All(failures, outcome => Assert.StartsWith("Could not find file", outcome.Message));
         }
 
         [Fact]

@@ -205,45 +205,49 @@ namespace Keysight.TestingLab.ApplicationMaster.Linux
                     var assignedResource = flatResources.Where(r => r.Uuid == checkoutResponse.ResourceUuid).First();
                     log.Info("assignedResource:"+assignedResource.Name);
 
-                    testConfig.DutName = assignedResource.Name;
-                    var testParameters = new Dictionary<string, string>();
-                    testParameters.Add("OS", testConfig.OS);
-                    testParameters.Add("Dut Type", testConfig.DutType);
-                    testParameters.Add("Dut Name", testConfig.DutName);
-                    testParameters.Add("Target Test Version", testConfig.TargetTestVersion);
-                    testParameters.Add("Hpp Version", testConfig.HppVersion);
-                    testParameters.Add("Hpp Version Info", testConfig.HppVersionInfo);
-                    testParameters.Add("Test Type", testConfig.TestType);
-                    testParameters.Add("Image Type", testConfig.ImageType);
-                    testParameters.Add("Machine Type", testConfig.MachineType);
-                    testParameters.Add("Yocto Version", testConfig.YoctoVersion);
+                    try
+                    {
+                        testConfig.DutName = assignedResource.Name;
+                        var testParameters = new Dictionary<string, string>();
+                        testParameters.Add("OS", testConfig.OS);
+                        testParameters.Add("Dut Type", testConfig.DutType);
+                        testParameters.Add("Dut Name", testConfig.DutName);
+                        testParameters.Add("Target Test Version", testConfig.TargetTestVersion);
+                        testParameters.Add("Hpp Version", testConfig.HppVersion);
+                        testParameters.Add("Hpp Version Info", testConfig.HppVersionInfo);
+                        testParameters.Add("Test Type", testConfig.TestType);
+                        testParameters.Add("Image Type", testConfig.ImageType);
+                        testParameters.Add("Machine Type", testConfig.MachineType);
+                        testParameters.Add("Yocto Version", testConfig.YoctoVersion);
 
-                    log.Info($"Test Configurations...");
-                    log.Info($"OS: {testConfig.OS}");
-                    log.Info($"DutType: {testConfig.DutType}");
-                    log.Info($"DutName: {testConfig.DutName}");
-                    log.Info($"HppVersion: {testConfig.HppVersion}");
-                    log.Info($"HppVersionInfo: {testConfig.HppVersionInfo}");
-                    log.Info($"TargetTestVersion: {testConfig.TargetTestVersion}");
-                    log.Info($"ImageType: {testConfig.ImageType}");
-                    log.Info($"TestType: {testConfig.TestType}");
-                    log.Info($"MachineType: {testConfig.MachineType}");
-                    log.Info($"YoctoVersion: {testConfig.YoctoVersion}");
+                        log.Info($"Test Configurations...");
+                        log.Info($"OS: {testConfig.OS}");
+                        log.Info($"DutType: {testConfig.DutType}");
+                        log.Info($"DutName: {testConfig.DutName}");
+                        log.Info($"HppVersion: {testConfig.HppVersion}");
+                        log.Info($"HppVersionInfo: {testConfig.HppVersionInfo}");
+                        log.Info($"TargetTestVersion: {testConfig.TargetTestVersion}");
+                        log.Info($"ImageType: {testConfig.ImageType}");
+                        log.Info($"TestType: {testConfig.TestType}");
+                        log.Info($"MachineType: {testConfig.MachineType}");
+                        log.Info($"YoctoVersion: {testConfig.YoctoVersion}");
 
-                    Thread.Sleep(1000);
+                        Thread.Sleep(1000);
 
-                    var aMRMStartWSContext = GenerateStartTestWS(context.SelectedConfigurationMatrixItem, csc, assignedResource, testParameters);
-                    log.Info("StartWS Async");
-                    var wsResponse = await resourceManagerService.StartWSAsync(aMRMStartWSContext, context);
-                    log.Info("StartWS Async Finished");
-                    var message = String.Format("Test Worker Service Run Result: {0}, Exit Code: {1}", wsResponse.RunResult.Message, wsResponse.RunResult.ExitCode);
-                    context.Message = message;
+                        var aMRMStartWSContext = GenerateStartTestWS(context.SelectedConfigurationMatrixItem, csc, assignedResource, testParameters);
+                        log.Info("StartWS Async");
+                        var wsResponse = await resourceManagerService.StartWSAsync(aMRMStartWSContext, context);
+                        log.Info("StartWS Async Finished");
+                        var message = String.Format("Test Worker Service Run Result: {0}, Exit Code: {1}", wsResponse.RunResult.Message, wsResponse.RunResult.ExitCode);
+                        context.Message = message;
 
-                    log.Info($"{message}");
-
-                    // The device is released only after the worker call returns. An exception
-                    // thrown earlier in this block skips this line.
-                    resourceManagerService.Checkin(assignedResource);
+                        log.Info($"{message}");
+                    }
+                    finally
+                    {
+                        // The device is released whether or not the worker call returned.
+                        resourceManagerService.Checkin(assignedResource);
+                    }
                 }
                 else
                     throw new Exception("no available resource");
