@@ -131,8 +131,8 @@ namespace Keysight.TestingLab.ApplicationMaster.Linux
 
                 var testConf = (TestConfigurations)context.extras["TestConfigurations"];
                 testConf.TargetTestVersion = GetTargetTestVersion(testConf.DutType, testConf.HppVersion, testConf.HppVersionInfo, testConf.MachineType, testConf.YoctoVersion);
-                // An empty result means no build folder was found, or the Hpp Version Info value
-                // was not accepted.
+                // An empty result means no build folder was found, it held no version folder, or
+                // the Hpp Version Info value was not accepted.
                 if (string.IsNullOrEmpty(testConf.TargetTestVersion))
                 {
                     return RunResultEnum.Abort;
@@ -301,16 +301,17 @@ namespace Keysight.TestingLab.ApplicationMaster.Linux
                         {
                             // Numbers in the folder names compare by value (each is padded with
                             // zeros), so "10" comes before "9" in descending order. With no folders,
-                            // the [0] index throws.
-                            TargetTestVersion = testVersionDirs.OrderByDescending(hppVer => System.Text.RegularExpressions.Regex.Replace(hppVer, @"\d+", m => m.Value.PadLeft(20, '0'))).ToArray()[0];
+                            // the result is null and the step aborts.
+                            TargetTestVersion = testVersionDirs.OrderByDescending(hppVer => System.Text.RegularExpressions.Regex.Replace(hppVer, @"\d+", m => m.Value.PadLeft(20, '0'))).FirstOrDefault();
                         }
                     }
                     else if (hppVersionInfo.ToLower() == "random")
                     {
                         Random rnd = new Random();
                         // The upper bound of Random.Next is exclusive, so any folder can be
-                        // chosen. With no folders, Next returns 0 and the index throws.
-                        TargetTestVersion = testVersionDirs[rnd.Next(0, testVersionDirs.Length)];
+                        // chosen. With no folders, Next returns 0, the result is null and the step
+                        // aborts.
+                        TargetTestVersion = testVersionDirs.ElementAtOrDefault(rnd.Next(0, testVersionDirs.Length));
                     }
                     else
                     {
