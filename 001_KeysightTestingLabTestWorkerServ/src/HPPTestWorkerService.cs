@@ -55,9 +55,9 @@ namespace Keysight.TestingLab.TestWorkerService.Example
 
             log.Info(ProcessInfo.Arguments);
 
-            Process Proc;
-            // The worker blocks until PowerShell exits; there is no timeout.
-            Proc = Process.Start(ProcessInfo);
+            // The worker blocks until PowerShell exits; there is no timeout. The process is
+            // disposed when Run returns.
+            using Process Proc = Process.Start(ProcessInfo);
             Proc.WaitForExit();
 
             WSRunResult TestResult = new WSRunResult();

@@ -381,7 +381,7 @@ namespace Keysight.TestingLab.ApplicationMaster.Linux
             if (File.Exists(file))
             {
                 string line;
-                StreamReader reader = new StreamReader(file);
+                using StreamReader reader = new StreamReader(file);
                 while ((line = reader.ReadLine()) != null)
                 {
                     if (line.Trim() != string.Empty)
