@@ -44,7 +44,7 @@ namespace Keysight.TestingLab.Tests
         };
 
         /// <summary>Runs the master on a plan with one matrix item for each Hpp Version Info value.</summary>
-        private static List<TestingLabPipelineContext> RunMaster(string[] versionInfos, List<Resource> resources, bool selected = true, string missingConfiguration = null, string workerProgram = "KeysightTestingLabTestWorkerServ.dll")
+        private static List<TestingLabPipelineContext> RunMaster(string[] versionInfos, List<Resource> resources, bool selected = true, string missingConfiguration = null, string workerProgram = "Keysight.TestingLab.TestWorkerService.dll")
         {
             var configurations = new Dictionary<string, string[]>
             {
