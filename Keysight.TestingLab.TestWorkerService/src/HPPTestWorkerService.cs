@@ -23,7 +23,7 @@ namespace Keysight.TestingLab.TestWorkerService.Example
             // supplied with the task.
             var dutName = AmrmContext.Extras["Dut Name"];
             var testVersion = AmrmContext.Extras["Target Test Version"];
-            var imagerType = AmrmContext.Extras["Image Type"];
+            var imageType = AmrmContext.Extras["Image Type"];
             var testType = AmrmContext.Extras["Test Type"];
             var machineType = AmrmContext.Extras["Machine Type"];
             var yoctoVersion = AmrmContext.Extras["Yocto Version"];
@@ -50,7 +50,7 @@ namespace Keysight.TestingLab.TestWorkerService.Example
             // parameter order.
             ProcessInfo.Arguments = string.Format("-executionpolicy unrestricted -File \"{0}\" {1} {2} {3} {4} {5} {6}",
                                     "C:\\Platforms\\Trunk\\Tests\\Scripts\\\\HppLinuxTestingLab.ps1",
-                                    QuoteArgument(dutName), QuoteArgument(testVersion), QuoteArgument(imagerType),
+                                    QuoteArgument(dutName), QuoteArgument(testVersion), QuoteArgument(imageType),
                                     QuoteArgument(testType), QuoteArgument(machineType), QuoteArgument(yoctoVersion));
 
             log.Info(ProcessInfo.Arguments);

@@ -38,10 +38,10 @@ namespace Keysight.TestingLab.ApplicationMaster.Linux
     {
         private static readonly ILog log = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
 
-        private AMRMStartWSContext GenerateStartTestWS(SelectedConfigurationMatrixItem testConf, ClientSubmitContext csc, Resource dut1, Dictionary<string, string> testParameters)
+        private AMRMStartWSContext GenerateStartTestWS(SelectedConfigurationMatrixItem matrixItem, ClientSubmitContext csc, Resource dut, Dictionary<string, string> testParameters)
         {
             var testPlan = testingLabServiceContext.GetService<TestPlan>();
-            var parent = dut1.Parent;
+            var parent = dut.Parent;
             // This finds the worker service by its exact name, "Test Worker". If no service has
             // that name, FirstOrDefault yields null and the builder receives null.
             var workerService = csc.Application.WorkerServiceList.Where(ws => ws.Name == "Test Worker").FirstOrDefault();
@@ -49,25 +49,25 @@ namespace Keysight.TestingLab.ApplicationMaster.Linux
             // SelectedConfigurationMatrixItems. If the item is not in that list, IndexOf gives -1.
             var ret = AMRMStartWSContext.GetBuilder().UseWorkerService(workerService).
                 RunIn(parent).WithClientSubmitContext(csc).
-                WithTestConfigurationIndex(testPlan.SelectedConfigurationMatrixItems.IndexOf(testConf)).
-                OperateResource(dut1).
+                WithTestConfigurationIndex(testPlan.SelectedConfigurationMatrixItems.IndexOf(matrixItem)).
+                OperateResource(dut).
                 WithExtras(testParameters).
                 Build();
             return ret;
         }
 
-        private AMRMStartWSContext GenerateStartWS(SelectedConfigurationMatrixItem testConf, ClientSubmitContext csc, Resource dut1, Dictionary<string, string> dict)
+        private AMRMStartWSContext GenerateStartWS(SelectedConfigurationMatrixItem matrixItem, ClientSubmitContext csc, Resource dut, Dictionary<string, string> extras)
         {
             var testPlan = testingLabServiceContext.GetService<TestPlan>();
-            var parent = dut1.Parent;
+            var parent = dut.Parent;
             // This matches the same way as GenerateStartTestWS, but looks for the service named
             // "Build Worker".
             var workerService = csc.Application.WorkerServiceList.Where(ws => ws.Name == "Build Worker").FirstOrDefault();
             var ret = AMRMStartWSContext.GetBuilder().UseWorkerService(workerService).
                 RunIn(parent).WithClientSubmitContext(csc).
-                WithTestConfigurationIndex(testPlan.SelectedConfigurationMatrixItems.IndexOf(testConf)).
-                OperateResource(dut1).
-                WithExtras(dict).
+                WithTestConfigurationIndex(testPlan.SelectedConfigurationMatrixItems.IndexOf(matrixItem)).
+                OperateResource(dut).
+                WithExtras(extras).
                 Build();
             return ret;
         }
@@ -234,9 +234,9 @@ namespace Keysight.TestingLab.ApplicationMaster.Linux
 
                         Thread.Sleep(1000);
 
-                        var aMRMStartWSContext = GenerateStartTestWS(context.SelectedConfigurationMatrixItem, csc, assignedResource, testParameters);
+                        var startTestWSContext = GenerateStartTestWS(context.SelectedConfigurationMatrixItem, csc, assignedResource, testParameters);
                         log.Info("StartWS Async");
-                        var wsResponse = await resourceManagerService.StartWSAsync(aMRMStartWSContext, context);
+                        var wsResponse = await resourceManagerService.StartWSAsync(startTestWSContext, context);
                         log.Info("StartWS Async Finished");
                         var message = String.Format("Test Worker Service Run Result: {0}, Exit Code: {1}", wsResponse.RunResult.Message, wsResponse.RunResult.ExitCode);
                         context.Message = message;
