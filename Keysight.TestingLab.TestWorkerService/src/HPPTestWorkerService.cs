@@ -39,8 +39,7 @@ namespace Keysight.TestingLab.TestWorkerService.Example
             if (configurationService != null)
                 log.Info(configurationService.LocalNodeManagerPort);
 
-            ProcessStartInfo ProcessInfo;
-            ProcessInfo = new ProcessStartInfo();
+            ProcessStartInfo ProcessInfo = new ProcessStartInfo();
             ProcessInfo.FileName = "powershell.exe";
 
             log.Info(machineType);

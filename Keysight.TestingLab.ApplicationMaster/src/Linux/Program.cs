@@ -47,13 +47,12 @@ namespace Keysight.TestingLab.ApplicationMaster.Linux
             var workerService = csc.Application.WorkerServiceList.Where(ws => ws.Name == "Test Worker").FirstOrDefault();
             // The test configuration index is the item's position in
             // SelectedConfigurationMatrixItems. If the item is not in that list, IndexOf gives -1.
-            var ret = AMRMStartWSContext.GetBuilder().UseWorkerService(workerService).
+            return AMRMStartWSContext.GetBuilder().UseWorkerService(workerService).
                 RunIn(parent).WithClientSubmitContext(csc).
                 WithTestConfigurationIndex(testPlan.SelectedConfigurationMatrixItems.IndexOf(matrixItem)).
                 OperateResource(dut).
                 WithExtras(testParameters).
                 Build();
-            return ret;
         }
 
         private AMRMStartWSContext GenerateStartWS(SelectedConfigurationMatrixItem matrixItem, ClientSubmitContext csc, Resource dut, Dictionary<string, string> extras)
@@ -63,13 +62,12 @@ namespace Keysight.TestingLab.ApplicationMaster.Linux
             // This matches the same way as GenerateStartTestWS, but looks for the service named
             // "Build Worker".
             var workerService = csc.Application.WorkerServiceList.Where(ws => ws.Name == "Build Worker").FirstOrDefault();
-            var ret = AMRMStartWSContext.GetBuilder().UseWorkerService(workerService).
+            return AMRMStartWSContext.GetBuilder().UseWorkerService(workerService).
                 RunIn(parent).WithClientSubmitContext(csc).
                 WithTestConfigurationIndex(testPlan.SelectedConfigurationMatrixItems.IndexOf(matrixItem)).
                 OperateResource(dut).
                 WithExtras(extras).
                 Build();
-            return ret;
         }
 
 
@@ -118,7 +116,7 @@ namespace Keysight.TestingLab.ApplicationMaster.Linux
                 // Only an empty configuration value causes an abort here. TargetTestVersion and
                 // DutName are still null at this point, and HasInvalidValue does not count null
                 // values.
-                if (HasInvalidValue((TestConfigurations)context.extras["TestConfigurations"]))
+                if (HasInvalidValue(testConf))
                 {
                     return RunResultEnum.Abort;
                 }
@@ -174,7 +172,6 @@ namespace Keysight.TestingLab.ApplicationMaster.Linux
                 Dictionary<string, string> MachineFilter = new Dictionary<string, string>();
 
                 var testConfig = (TestConfigurations)context.extras["TestConfigurations"];
-                var testplan = testingLabServiceContext.GetService<TestPlan>();
                 var resourceManagerService = testingLabServiceContext.GetService<ResourceManagerService>();
 
                 var flatResources = resourceManagerService.GetResources();
