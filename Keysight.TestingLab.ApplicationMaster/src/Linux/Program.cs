@@ -414,7 +414,7 @@ namespace Keysight.TestingLab.ApplicationMaster.Linux
                     }
                 }
             }
-            else if (!File.Exists(file))
+            else
             {
                 Console.WriteLine("{0} does not exist.", file);
             }
